@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The simulated register, the settings file and the stand-in servers are shared: tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EvvoDex.Tests;
 
 /// <summary>Points %AppData% (HOME / XDG_CONFIG_HOME on Linux) at a temporary folder for the whole run.</summary>
