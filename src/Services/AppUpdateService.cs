@@ -26,9 +26,10 @@ namespace EvvoDex.Services
     {
         private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-        private const string NextcloudBaseUrl = "https://updates.example";
+        // The share's address: EVVODEX_UPDATE_URL, else the public server.
+        private static string NextcloudBaseUrl => Environment.GetEnvironmentVariable("EVVODEX_UPDATE_URL") ?? "https://updates.example";
         private const string ShareToken = "YOUR_SHARE_TOKEN";
-        private const string NextcloudShareUrl = "https://updates.example/s/YOUR_SHARE_TOKEN";
+        private static string NextcloudShareUrl => $"{NextcloudBaseUrl}/s/{ShareToken}";
 
         public static Version CurrentVersion => AppVersion.Parsed;
 
@@ -42,11 +43,11 @@ namespace EvvoDex.Services
                 // WebDAV: формат /public.php/dav/files/{token}/{файл}
                 $"{NextcloudBaseUrl}/public.php/dav/files/{ShareToken}/{fileName}",
                 // WebDAV только имя файла (если WebDAV отдаёт корень из-за прав)
-                $"https://updates.example/public.php/webdav/{fileName}",
+                $"{NextcloudBaseUrl}/public.php/webdav/{fileName}",
                 // Nextcloud public download API
                 $"{NextcloudShareUrl}/download?path=%2F&files={fileName}",
                 // index.php вариант (Nextcloud 22+)
-                $"https://updates.example/index.php/s/{ShareToken}/download?path=%2F&files={fileName}",
+                $"{NextcloudBaseUrl}/index.php/s/{ShareToken}/download?path=%2F&files={fileName}",
                 // Альтернативный формат download
                 $"{NextcloudShareUrl}/download/{fileName}"
             };
