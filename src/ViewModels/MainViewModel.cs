@@ -931,7 +931,7 @@ namespace EvvoDex.ViewModels
                 };
 
                 var ok = await _updateService.DownloadAndApplyAsync(info, Log,
-                    percentCallback: pct =>
+                    progress: pct =>
                     {
                         // Callbacks may arrive on another thread. lastPct and mbDetail are only
                         // read and written on the UI thread, which keeps the combined text
@@ -943,7 +943,7 @@ namespace EvvoDex.ViewModels
                             UpdateStatusText();
                         });
                     },
-                    progressCallback: detail =>
+                    progressDetail: detail =>
                     {
                         _uiDispatcher.Invoke(() =>
                         {

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace EvvoDex;
+
+public partial class App : Application
+{
+}
