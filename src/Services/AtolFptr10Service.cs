@@ -17,7 +17,6 @@ public sealed class AtolFptr10Service : IDisposable
 {
     private readonly Fptr _fptr = new();
     private string _portText = "-";
-    private string _baudText = "-";
 
     public int LastErrorCode { get; private set; }
     public string LastErrorText { get; private set; } = "";
@@ -35,7 +34,6 @@ public sealed class AtolFptr10Service : IDisposable
         _fptr.setSingleSetting(LIBFPTR_SETTING_PORT, LIBFPTR_PORT_USB.ToString());
         _fptr.applySingleSettings();
         _portText = "USB";
-        _baudText = "-";
         return Call("open", _fptr.open(), log);
     }
 
@@ -45,7 +43,6 @@ public sealed class AtolFptr10Service : IDisposable
         Close();
         Configure(_fptr, ip, port);
         _portText = $"TCP {ip}:{port}";
-        _baudText = "-";
         if (Call("open", _fptr.open(), log)) return true;
         LastErrorOverride = $"ККМ не отвечает по адресу {ip}:{port} — проверьте, что касса включена и в той же сети.";
         return false;
@@ -92,7 +89,7 @@ public sealed class AtolFptr10Service : IDisposable
     /// <summary>Читает полный снимок состояния ККТ; без подключения — IsConnected = false.</summary>
     public KktSnapshot ReadSnapshot(Action<string> log)
     {
-        var s = new KktSnapshot { ComPort = _portText, Baud = _baudText };
+        var s = new KktSnapshot { ComPort = _portText };
         if (!_fptr.isOpened())
         {
             s.StatusText = "Не подключено";

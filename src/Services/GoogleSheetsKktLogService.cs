@@ -300,8 +300,9 @@ public sealed class GoogleSheetsKktLogService
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await GetTokenAsync().ConfigureAwait(false));
         if (row != null)
         {
-            var body = new JsonObject { ["range"] = range, ["majorDimension"] = "ROWS", ["values"] = new JsonArray(new JsonArray(row.Select(v => (JsonNode?)v).ToArray())) };
-            if (method == HttpMethod.Post) body.Remove("range");
+            var body = new JsonObject { ["majorDimension"] = "ROWS", ["values"] = new JsonArray(new JsonArray(row.Select(v => (JsonNode?)v).ToArray())) };
+            // values.update names its range in the body too; values.append takes it from the URL only.
+            if (method == HttpMethod.Put) body["range"] = range;
             req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         }
         var resp = await Http.SendAsync(req).ConfigureAwait(false);

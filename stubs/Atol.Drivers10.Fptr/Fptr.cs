@@ -74,7 +74,6 @@ public sealed class Fptr : IDisposable
 
     public void setParam(int id, string value) => _input[id] = value;
     public void setParam(int id, int value) => _input[id] = value;
-    public void setParam(int id, uint value) => _input[id] = (int)value;
     public void setParam(int id, bool value) => _input[id] = value;
     public void setParam(int id, double value) => _input[id] = value;
     public void setParam(int id, DateTime value) => _input[id] = value;
