@@ -169,6 +169,7 @@ namespace EvvoDex.ViewModels
                         results.Add(new CorrectionExcelTemplateService.DocResult(doc, result, message));
                         Results.Add($"{(ok ? "✅" : "❌")} {doc.Id}: {result.ToDisplay(message)}");
                     }
+                    await _main.SyncCorrectionLogToCloudAsync();
                 }
 
                 var report = CorrectionExcelTemplateService.WriteResultsToFile(path, results);
