@@ -1,6 +1,6 @@
 // Stand-in for the two servers EvvoDex talks to, on loopback only:
 //  - Google Sheets REST v4 values.get / values.update / values.append over SheetStore (401 without
-//    a token this server issued);
+//    a token this server issued; licence cells H–K are never written over HTTP);
 //  - the token endpoint a service-account key's token_uri points at (a sign-in stand-in: any
 //    signed JWT-bearer assertion gets a token, whatever its aud);
 //  - the update share: files of a folder under the URL forms AppUpdateService tries.
@@ -115,12 +115,12 @@ public sealed class CloudServer : IDisposable
         var rows = request?["values"]?.AsArray().Select(r => r!.AsArray().Select(c => c?.ToString() ?? "").ToList()).ToList() ?? new();
         if (method == "POST" && append)
         {
-            var written = Store.Append(id, range, rows);
+            var written = Store.Append(id, range, rows, overHttp: true);
             Reply(ctx, 200, new JsonObject { ["spreadsheetId"] = id, ["updates"] = new JsonObject { ["updatedRange"] = written, ["updatedRows"] = rows.Count } });
         }
         else if (method == "PUT")
         {
-            var written = Store.Update(id, range, rows);
+            var written = Store.Update(id, range, rows, overHttp: true);
             Reply(ctx, 200, new JsonObject { ["spreadsheetId"] = id, ["updatedRange"] = written, ["updatedRows"] = rows.Count });
         }
         else

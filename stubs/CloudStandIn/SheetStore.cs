@@ -1,5 +1,9 @@
 // Stand-in for Google Sheets (the servers the program talks to): spreadsheets kept in a JSON file,
 // read and written in A1 notation. It writes only what a request or a test hands it.
+// Columns H–K of the info sheet (activation, subscription, its end date, licence key) are the
+// program's licence check: only an in-process call (a test's) sets them. Over HTTP they are not
+// written, and they are neither loaded from the data file nor saved into it, so a run by hand stays
+// not activated. Every sheet but KKT_LOG counts as the info sheet, as the program's tab can be renamed.
 using System.Text.Json;
 
 namespace CloudStandIn;
@@ -16,7 +20,7 @@ public sealed class SheetStore
     {
         _file = file;
         _books = File.Exists(file)
-            ? JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, List<List<string>>>>>(File.ReadAllText(file)) ?? new()
+            ? WithoutLicenceCells(JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, List<List<string>>>>>(File.ReadAllText(file)) ?? new())
             : new() { [spreadsheetId] = new() { ["KKT_INFO"] = new(), ["KKT_LOG"] = new() } };
     }
 
@@ -45,33 +49,34 @@ public sealed class SheetStore
         }
     }
 
-    /// <summary>Writes the values from the range's top-left cell.</summary>
-    public string Update(string spreadsheetId, string range, List<List<string>> values)
+    /// <summary>Writes the values from the range's top-left cell; over HTTP, licence cells are left as they are.</summary>
+    public string Update(string spreadsheetId, string range, List<List<string>> values, bool overHttp = false)
     {
         lock (_sync)
         {
             var (rows, r1, c1, _, _) = Resolve(spreadsheetId, range);
-            Write(rows, r1, c1, values);
+            Write(rows, r1, c1, values, overHttp ? SheetOf(range) : null);
             Save();
             return range;
         }
     }
 
     /// <summary>Adds the values after the last non-empty row; returns the written range.</summary>
-    public string Append(string spreadsheetId, string range, List<List<string>> values)
+    public string Append(string spreadsheetId, string range, List<List<string>> values, bool overHttp = false)
     {
         lock (_sync)
         {
             var (rows, _, c1, _, _) = Resolve(spreadsheetId, range);
             var last = rows.FindLastIndex(r => r.Any(c => c.Length > 0)) + 1;
-            Write(rows, last + 1, c1, values);
+            Write(rows, last + 1, c1, values, overHttp ? SheetOf(range) : null);
             Save();
             var width = values.Count == 0 ? 1 : values.Max(v => v.Count);
             return $"{SheetOf(range)}!{Column(c1)}{last + 1}:{Column(c1 + width - 1)}{last + values.Count}";
         }
     }
 
-    private static void Write(List<List<string>> rows, int r1, int c1, List<List<string>> values)
+    /// <summary>Writes the cells; with a <paramref name="guardedSheet"/>, not its licence cells.</summary>
+    private static void Write(List<List<string>> rows, int r1, int c1, List<List<string>> values, string? guardedSheet)
     {
         for (var i = 0; i < values.Count; i++)
         {
@@ -80,7 +85,7 @@ public sealed class SheetStore
             for (var j = 0; j < values[i].Count; j++)
             {
                 while (row.Count < c1 + j) row.Add("");
-                row[c1 + j - 1] = values[i][j] ?? "";
+                if (guardedSheet == null || !IsLicenceCell(guardedSheet, c1 + j)) row[c1 + j - 1] = values[i][j] ?? "";
             }
         }
     }
@@ -114,5 +119,12 @@ public sealed class SheetStore
 
     private static string Column(int col) => col <= 26 ? ((char)('A' + col - 1)).ToString() : Column((col - 1) / 26) + (char)('A' + (col - 1) % 26);
 
-    private void Save() => File.WriteAllText(_file, JsonSerializer.Serialize(_books));
+    private static bool IsLicenceCell(string sheet, int col) => sheet != "KKT_LOG" && col is >= 8 and <= 11;
+
+    private static Dictionary<string, Dictionary<string, List<List<string>>>> WithoutLicenceCells(
+        Dictionary<string, Dictionary<string, List<List<string>>>> books)
+        => books.ToDictionary(b => b.Key, b => b.Value.ToDictionary(s => s.Key,
+            s => s.Value.Select(r => r.Select((c, i) => IsLicenceCell(s.Key, i + 1) ? "" : c).ToList()).ToList()));
+
+    private void Save() => File.WriteAllText(_file, JsonSerializer.Serialize(WithoutLicenceCells(_books)));
 }
