@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Text;
 using System.Text.Json;
@@ -13,6 +14,7 @@ namespace EvvoDex.Services
         public string? Version { get; set; }
         public string? DownloadUrl { get; set; }
         public string? Changelog { get; set; }
+        public string? Sha256 { get; set; }
     }
 
     public sealed class UpdateInfo
@@ -20,6 +22,7 @@ namespace EvvoDex.Services
         public Version NewVersion { get; set; } = new(1, 0, 0);
         public string DownloadUrl { get; set; } = "";
         public string Changelog { get; set; } = "";
+        public string Sha256 { get; set; } = "";
     }
 
     public sealed class AppUpdateService
@@ -127,7 +130,8 @@ namespace EvvoDex.Services
                 {
                     NewVersion = serverVersion,
                     DownloadUrl = !string.IsNullOrWhiteSpace(manifest.DownloadUrl) ? manifest.DownloadUrl! : "",
-                    Changelog = manifest.Changelog ?? ""
+                    Changelog = manifest.Changelog ?? "",
+                    Sha256 = manifest.Sha256 ?? ""
                 };
             }
             catch (Exception ex)
@@ -169,6 +173,13 @@ namespace EvvoDex.Services
                 HttpResponseMessage? resp;
                 if (!string.IsNullOrWhiteSpace(info.DownloadUrl))
                 {
+                    // Прямой адрес из манифеста — только HTTPS или адрес самой шары (EVVODEX_UPDATE_URL).
+                    if (!info.DownloadUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
+                        && !info.DownloadUrl.StartsWith(NextcloudBaseUrl + "/", StringComparison.OrdinalIgnoreCase))
+                    {
+                        log?.Invoke("Адрес загрузки не HTTPS, обновление отклонено: " + info.DownloadUrl);
+                        return false;
+                    }
                     log?.Invoke("Скачивание (прямой URL): " + info.DownloadUrl);
                     resp = await Http.GetAsync(info.DownloadUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
                     if (!resp.IsSuccessStatusCode) { resp.Dispose(); resp = null; }
@@ -222,6 +233,19 @@ namespace EvvoDex.Services
                         }
                     }
                     log?.Invoke($"Скачано: {downloaded / 1024} КБ");
+                }
+
+                // Контрольная сумма из манифеста (если задана): изменённый или обрезанный файл не ставится.
+                if (!string.IsNullOrWhiteSpace(info.Sha256))
+                {
+                    string actual;
+                    using (var fs = File.OpenRead(newExe)) actual = Convert.ToHexString(SHA256.HashData(fs));
+                    if (!actual.Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                    {
+                        log?.Invoke($"SHA-256 не совпадает (ожидалась {info.Sha256}, получена {actual}), обновление отклонено.");
+                        File.Delete(newExe);
+                        return false;
+                    }
                 }
 
                 // Батник ждёт удаления EXE, копирует новый, запускает и чистит
