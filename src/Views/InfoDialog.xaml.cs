@@ -25,19 +25,18 @@ public partial class InfoDialog : Window
     public static void Show(string title, string header, string? body,
         DialogKind kind = DialogKind.Info, Window? owner = null)
     {
+        var ownerWindow = owner ?? Application.Current?.MainWindow;
         var dialog = new InfoDialog
         {
-            Title = title,
-            Owner = owner ?? Application.Current?.MainWindow
+            Title = title
         };
 
-        // Если владельца нет или он ещё не отображается,
-        // показываем как CenterScreen, чтобы Owner не ломал позиционирование.
-        if (dialog.Owner is null || !dialog.Owner.IsVisible)
-        {
-            dialog.Owner = null;
+        // Если владельца нет или он ещё не отображается, показываем как CenterScreen:
+        // окно, которое ещё не показывалось, WPF не даёт назначить владельцем.
+        if (ownerWindow is null || !ownerWindow.IsVisible)
             dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        }
+        else
+            dialog.Owner = ownerWindow;
 
         // Header is coalesced as well, so a null passed despite the signature shows as blank.
         dialog.HeaderText.Text = header ?? string.Empty;
