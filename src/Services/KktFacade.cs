@@ -104,7 +104,8 @@ public sealed class KktFacade : IDisposable
         }
     }
 
-    private async Task<T> RunAsync<T>(Func<T> action)
+    /// <summary>Работа с драйвером в фоне, под тем же замком, что и остальные вызовы фасада.</summary>
+    public async Task<T> RunAsync<T>(Func<T> action)
     {
         await _gate.WaitAsync().ConfigureAwait(false);
         try

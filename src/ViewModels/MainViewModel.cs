@@ -366,7 +366,7 @@ namespace EvvoDex.ViewModels
                     // Отключаем печать нулевых сумм в Z-отчёте и включаем тег 2108 (единица измерения).
                     try
                     {
-                        var zeroSumsState = await Task.Run(() => KktChecks.TryDisableZeroSumsPrinting(_kkt.Service, Log));
+                        var zeroSumsState = await _kkt.RunAsync(() => KktChecks.TryDisableZeroSumsPrinting(_kkt.Service, Log));
                         ZeroSumsState = zeroSumsState;
                         Log("Нулевые суммы Z-отчёта: " + zeroSumsState);
                     }
@@ -379,7 +379,7 @@ namespace EvvoDex.ViewModels
                     {
                         // The flag is included in the device data written to the sheet, so the
                         // cloud row is pushed again once the driver setting has been attempted.
-                        _tag2108Enabled = await Task.Run(() => KktChecks.TryEnableAutoMeasurementUnitInDriver(_kkt.Service, Log));
+                        _tag2108Enabled = await _kkt.RunAsync(() => KktChecks.TryEnableAutoMeasurementUnitInDriver(_kkt.Service, Log));
                         await SmartUpdateToCloudAsync();
                     }
                     catch (Exception ex)
@@ -582,7 +582,7 @@ namespace EvvoDex.ViewModels
                 BusyText = "Записываю код от туалета в клише...";
                 Log($"=== TOILET CODE → CLICHE: '{code}', конец строки: " +
                     $"'{(terminator == "\n" ? "<Enter>" : (terminator.Length == 0 ? "<нет>" : terminator))}' ===");
-                var r = await Task.Run(() => KktChecks.TryWriteToiletCodeToCliche(_kkt.Service, code, terminator, Log));
+                var r = await _kkt.RunAsync(() => KktChecks.TryWriteToiletCodeToCliche(_kkt.Service, code, terminator, Log));
                 Log($"Код от туалета: {r.State} — {r.Detail}");
                 if (r.State == KktChecks.ToiletCodeWriteResult.Written || r.State == KktChecks.ToiletCodeWriteResult.Effective)
                 {
@@ -749,9 +749,9 @@ namespace EvvoDex.ViewModels
             finally
             {
                 _busy = false;
-                // Any BusyText the action set, including failure messages, lasts only until the
-                // action returns.
-                BusyText = "";
+                // A progress text ("...") lasts only until the action returns; a failure message
+                // the action or the catch set stays until the next action.
+                if (BusyText.EndsWith("...", StringComparison.Ordinal)) BusyText = "";
                 OnPropertyChanged(nameof(IsBusy));
                 RaiseCommandStates();
             }
@@ -1143,14 +1143,18 @@ namespace EvvoDex.ViewModels
 
         /// <summary>
         /// This does not go through RunBusy, so it neither sets nor waits for the busy flag. It
-        /// simply skips while busy or disconnected.
+        /// skips while busy or disconnected, and drops its read when a command ran meanwhile.
         /// </summary>
         public async Task AutoRefreshKktInfoSilentlyAsync()
         {
             if (_disposed || _busy || !_snap.IsConnected) return;
             try
             {
-                _snap = await _kkt.RefreshShiftAsync(Log);
+                var before = _snap;
+                var snap = await _kkt.RefreshShiftAsync(Log);
+                // A command started or finished during the read holds the newer state: this read is dropped.
+                if (_busy || !ReferenceEquals(before, _snap)) return;
+                _snap = snap;
                 RaiseAll();
                 RebuildNotices();
                 await SmartUpdateToCloudAsync();
