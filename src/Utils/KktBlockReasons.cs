@@ -68,6 +68,7 @@ public static class KktBlockReasons
     /// The warning range is 20–29 days, and the block constant starts at 30.
     /// </summary>
     private const int OfdUnsentWarnDays = 20;          // ≥ — предупреждение (ещё 10 дней до блокировки)
+    private const int BatteryLowChargePercent = 20;    // % (≤ — низкий заряд аккумулятора)
 
     /// <summary>Ссылка на окно программы с плашкой блокировок.</summary>
     public const string WindowLink = "dorvilor://kkm-block";
@@ -148,7 +149,7 @@ public static class KktBlockReasons
             // gives 29, a warning; blocking starts at exactly 30. In the warning range of 20–29
             // days, the text counts down, e.g. 25 days → "через 5 дн.".
             var days = (int)Math.Floor((t - firstUnsent).TotalDays);
-            var doc = s.OfdFirstUnsentDocumentNumber is { } n ? $" ФД №{s.OfdFirstUnsentDocumentNumber}" : "";
+            var doc = s.OfdFirstUnsentDocumentNumber is { } n ? $" ФД №{n}" : "";
             if (days >= OfdUnsentBlockDays)
                 list.Add(new(BlockSeverity.Blocking, $"Документы не передаются в ОФД {days} дн. (первый неотправленный{doc} от {firstUnsent:dd.MM.yyyy})",
                     "Восстановите интернет/связь с ОФД и проверьте договор с ОФД."));
@@ -233,9 +234,9 @@ public static class KktBlockReasons
             // The print-impossible block takes priority over the low-charge warning, so at most
             // one battery line is added.
             if (s.CanPrintOnBattery == false)
-                list.Add(new(BlockSeverity.Blocking, "Аккумулятор разряжен — ККМ не может печатать" + (s.BatteryCharge is { } bc0 ? $" (заряд {s.BatteryCharge}%)" : ""),
+                list.Add(new(BlockSeverity.Blocking, "Аккумулятор разряжен — ККМ не может печатать" + (s.BatteryCharge is { } bc0 ? $" (заряд {bc0}%)" : ""),
                     "Подключите ККМ к блоку питания."));
-            else if (s.BatteryCharge is { } bc && bc <= OfdUnsentWarnDays)
+            else if (s.BatteryCharge is { } bc && bc <= BatteryLowChargePercent)
                 list.Add(new(BlockSeverity.Warning, $"Низкий заряд аккумулятора ККМ: {bc}%", "Подключите ККМ к блоку питания."));
         }
 
@@ -376,11 +377,11 @@ public static class KktBlockReasons
             new("Смена", s.IsShiftExpired24h ? s.ShiftText + " — более 24 ч" : s.ShiftText),
             new("Неотправлено в ОФД", s.OfdUnsentDocumentsCount?.ToString() ?? "—"),
             new("Первый неотправленный", s.OfdFirstUnsentDocumentNumber is { } n
-                ? $"ФД №{s.OfdFirstUnsentDocumentNumber} от {D(s.OfdFirstUnsentDateTime)}" : D(s.OfdFirstUnsentDateTime)),
+                ? $"ФД №{n} от {D(s.OfdFirstUnsentDateTime)}" : D(s.OfdFirstUnsentDateTime)),
             new("Последняя связь с ОФД", D(s.OfdLastSuccessfulConnection)),
-            new("Ошибка сети", lm(s.OfdNetworkErrorCode, s.OfdNetworkErrorText)),
-            new("Ошибка ОФД", lm(s.OfdErrorCode, s.OfdErrorText)),
-            new("Ошибка ФН", lm(s.FnErrorCode, s.FnErrorText)),
+            new("Ошибка сети", FormatErrorCode(s.OfdNetworkErrorCode, s.OfdNetworkErrorText)),
+            new("Ошибка ОФД", FormatErrorCode(s.OfdErrorCode, s.OfdErrorText)),
+            new("Ошибка ФН", FormatErrorCode(s.FnErrorCode, s.FnErrorText)),
             new("Последняя ошибка драйвера", lastErrorCode != 0 ? LibFptrErrors.Format(lastErrorCode, lastErrorText) : "нет"),
             new("ККТ зарегистрирована", B(s.KktFiscal)),
             new("ФН обнаружен / фискализирован", $"{B(s.FnPresent)} / {B(s.FnFiscal)}"),
@@ -405,7 +406,7 @@ public static class KktBlockReasons
             new("Привязка к ПО", s.SoftBound != true ? (s.SoftBound == false ? "нет" : "нет данных")
                 : (string.IsNullOrWhiteSpace(s.SoftLockName) ? "да" : s.SoftLockName)
                   + (s.SoftLocked == true ? " — ЗАБЛОКИРОВАНА" : "")
-                  + (s.SoftLockDaysToCheck is { } dtc ? $", проверка через {s.SoftLockDaysToCheck} дн." : "")),
+                  + (s.SoftLockDaysToCheck is { } dtc ? $", проверка через {dtc} дн." : "")),
             new("Ресурс ФН (документов)", s.FnDocumentsResource?.ToString() ?? "—"),
             new("Осталось перерегистраций", s.FnRegistrationsRemain?.ToString() ?? "—"),
             new("Маркировка: блокировка", B(s.MarkingBlocked)),
@@ -414,7 +415,7 @@ public static class KktBlockReasons
                 : s.MarkingNoticeMemoryPercent == 100 ? "ЗАПОЛНЕНА" : $"более {s.MarkingNoticeMemoryPercent}%"),
             new("Неотправлено в ИСМ", s.IsmUnsentCount is null ? "—"
                 : $"{s.IsmUnsentCount}" + (s.IsmFirstUnsentDateTime is not null ? $" (с {D(s.IsmFirstUnsentDateTime)})" : "")),
-            new("Ошибка ИСМ", lm(s.IsmErrorCode, s.IsmErrorText)),
+            new("Ошибка ИСМ", FormatErrorCode(s.IsmErrorCode, s.IsmErrorText)),
         };
         return d;
     }
@@ -437,5 +438,5 @@ public static class KktBlockReasons
     /// <summary>
     /// A null code or a code of 0 shows "нет". A nonzero code with empty text shows "код: —".
     /// </summary>
-    internal static string lm(int? code, string? text) => code is { } c and not 0 ? $"{c}: {(string.IsNullOrWhiteSpace(text) ? "—" : text.Trim())}" : "нет";
+    internal static string FormatErrorCode(int? code, string? text) => code is { } c and not 0 ? $"{c}: {(string.IsNullOrWhiteSpace(text) ? "—" : text.Trim())}" : "нет";
 }
