@@ -643,7 +643,7 @@ namespace EvvoDex.ViewModels
                         {
                             // Each probe uses its own driver instance, disposed after the probe,
                             // so _kkt's connection is not touched.
-                            using var probe = new Services.AtolFptr10Service();
+                            using var probe = new AtolFptr10Service();
                             return probe.ProbeByIp(Log, ip, port);
                         });
                         if (result.HasValue)
@@ -687,17 +687,17 @@ namespace EvvoDex.ViewModels
                 foreach (var addr in hostEntry.AddressList)
                 {
                     if (addr.AddressFamily != AddressFamily.InterNetwork) continue;
-                    var bytes = addr.ToString().Split('.');
-                    if (bytes.Length != 4) continue;
-                    var prefix = $"{bytes[0]}.{bytes[1]}.{bytes[2]}.";
+                    var octets = addr.ToString().Split('.');
+                    if (octets.Length != 4) continue;
+                    var prefix = $"{octets[0]}.{octets[1]}.{octets[2]}.";
                     log?.Invoke($"Сканирую подсеть {prefix}0/24 порт {targetPort}...");
 
                     var tasks = new List<Task>();
                     var lockObj = new object();
                     int unreachable = 0;
-                    for (int i2 = 1; i2 <= 254; i2++)
+                    for (int host = 1; host <= 254; host++)
                     {
-                        var ip = prefix + i2.ToString();
+                        var ip = prefix + host.ToString();
                         tasks.Add(Task.Run(async () =>
                         {
                             try
@@ -887,7 +887,7 @@ namespace EvvoDex.ViewModels
                 }
                 else
                 {
-                    Log("Обновлений нет, установлена последняя версия (1.3.126).");
+                    Log($"Обновлений нет, установлена последняя версия ({AppVersion.Text}).");
                 }
                 BusyText = "Готово";
             }
@@ -957,7 +957,7 @@ namespace EvvoDex.ViewModels
                     DownloadStatusText = "Скачано. Установка и перезапуск — секунда-другая...";
                     Log("Обновление скачано, перезапуск...");
                     // After a successful download the app shuts down so the update can be applied.
-                    _uiDispatcher.Invoke(() => System.Windows.Application.Current.Shutdown());
+                    _uiDispatcher.Invoke(() => Application.Current.Shutdown());
                 }
                 else
                 {
@@ -999,7 +999,7 @@ namespace EvvoDex.ViewModels
                 if (code == 0) return string.Empty;
                 var ovr = _kkt.Service.LastErrorOverride;
                 if (!string.IsNullOrEmpty(ovr)) return ovr;
-                return Utils.LibFptrErrors.Format(code, LastKktErrorRawText);
+                return LibFptrErrors.Format(code, LastKktErrorRawText);
             }
         }
 
@@ -1020,8 +1020,7 @@ namespace EvvoDex.ViewModels
 
                 // The snapshot is refreshed and pushed to the cloud even when printing failed, so
                 // the UI and the sheet show the device's current state.
-                var snap = await _kkt.RefreshShiftAsync(Log);
-                _snap = snap;
+                _snap = await _kkt.RefreshShiftAsync(Log);
                 RaiseAll();
                 RebuildNotices();
                 await SmartUpdateToCloudAsync();
@@ -1076,8 +1075,7 @@ namespace EvvoDex.ViewModels
                 if (string.Equals(_snap.ShiftText, "ОТКРЫТА", StringComparison.OrdinalIgnoreCase))
                 {
                     BusyText = "Закрытие смены перед коррекциями (Z-отчёт)...";
-                    var closeSnap = await _kkt.CloseShiftAndRefreshAsync(Log, false);
-                    _snap = closeSnap;
+                    _snap = await _kkt.CloseShiftAndRefreshAsync(Log, false);
                     RaiseAll();
                     RebuildNotices();
                     await SmartUpdateToCloudAsync();
@@ -1096,8 +1094,7 @@ namespace EvvoDex.ViewModels
                     Log("Смена уже закрыта — Z-отчёт до коррекций не нужен, сразу открываем.");
                 }
                 BusyText = "Открытие смены для коррекций...";
-                var openSnap = await _kkt.OpenShiftIfClosedAsync(Log);
-                _snap = openSnap;
+                _snap = await _kkt.OpenShiftIfClosedAsync(Log);
                 RaiseAll();
                 RebuildNotices();
                 await SmartUpdateToCloudAsync();
@@ -1116,8 +1113,7 @@ namespace EvvoDex.ViewModels
             {
                 Log("=== FINISH SHIFT AFTER CORRECTIONS ===");
                 BusyText = "Закрытие смены после коррекций (Z-отчёт)...";
-                var snap = await _kkt.CloseShiftAndRefreshAsync(Log, false);
-                _snap = snap;
+                _snap = await _kkt.CloseShiftAndRefreshAsync(Log, false);
                 RaiseAll();
                 RebuildNotices();
                 await SmartUpdateToCloudAsync();
@@ -1388,7 +1384,7 @@ namespace EvvoDex.ViewModels
                     Log("KKT_LOG: нет данных для выгрузки.");
                     return;
                 }
-                var store = new Services.AppSettingsStore("EvvoDex");
+                var store = new AppSettingsStore("EvvoDex");
                 var settings = store.Load();
                 Log($"KKT_LOG: найдено {stats.Count} месяцев с данными.");
                 await _cloudLog.SyncCorrectionStatsToLogAsync(_snap, stats, Log,
@@ -1447,8 +1443,7 @@ namespace EvvoDex.ViewModels
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher is null || dispatcher.CheckAccess())
             {
-                try { action(); }
-                catch { throw; }
+                action();
                 return Task.CompletedTask;
             }
             return dispatcher.InvokeAsync(action).Task;
@@ -1483,7 +1478,7 @@ namespace EvvoDex.ViewModels
             var health = _healthService.ReadHealth(_snap, HasCorrectionsSubscription, LastKktErrorCode, LastKktErrorRawText);
             foreach (var notice in _noticeBuilder.Build(health))
                 Notices.Add(notice);
-            var reasonsText = Utils.KktBlockReasons.ToText(health.BlockReasons);
+            var reasonsText = KktBlockReasons.ToText(health.BlockReasons);
             SetBlockState(health.IsBlocked, reasonsText);
 
             // Журнал — только при изменении состояния (не спамить на каждый refresh)
@@ -1503,14 +1498,14 @@ namespace EvvoDex.ViewModels
             // Disconnected means no reasons, matching RebuildNotices, which clears the block
             // state.
             if (!IsConnected) return new List<BlockReason>();
-            return Utils.KktBlockReasons.Analyze(_snap, LastKktErrorCode, LastKktErrorRawText);
+            return KktBlockReasons.Analyze(_snap, LastKktErrorCode, LastKktErrorRawText);
         }
 
         /// <summary>Диагностика: все сырые показатели статуса ККМ — для отчёта.</summary>
-        public List<System.Collections.Generic.KeyValuePair<string, string>> GetBlockDiagnostics()
+        public List<KeyValuePair<string, string>> GetBlockDiagnostics()
         {
-            if (!IsConnected) return new List<System.Collections.Generic.KeyValuePair<string, string>>();
-            return Utils.KktBlockReasons.BuildDiagnostics(_snap, LastKktErrorCode, LastKktErrorRawText);
+            if (!IsConnected) return new List<KeyValuePair<string, string>>();
+            return KktBlockReasons.BuildDiagnostics(_snap, LastKktErrorCode, LastKktErrorRawText);
         }
 
         /// <summary>Текст для кнопки «Скопировать отчёт» — на свежих данных снимка.</summary>
@@ -1524,14 +1519,14 @@ namespace EvvoDex.ViewModels
                 return sb.ToString();
             }
             var reasons = GetBlockReasons();
-            sb.AppendLine(Utils.KktBlockReasons.IsBlocked(_snap, reasons)
+            sb.AppendLine(KktBlockReasons.IsBlocked(_snap, reasons)
                 ? "СТАТУС: ЗАБЛОКИРОВАНА"
                 : (reasons.Count > 0 ? "СТАТУС: есть предупреждения" : "СТАТУС: работает"));
             if (reasons.Count > 0)
             {
                 sb.AppendLine();
                 sb.AppendLine("Причины:");
-                sb.AppendLine(Utils.KktBlockReasons.ToText(reasons));
+                sb.AppendLine(KktBlockReasons.ToText(reasons));
             }
             sb.AppendLine();
             sb.AppendLine("Данные ККМ:");
@@ -1920,7 +1915,7 @@ namespace EvvoDex.ViewModels
             }
         }
 
-        public string AppVersionText => "v1.3.126";
+        public string AppVersionText => "v" + AppVersion.Text;
 
         public string RudeskId
         {
