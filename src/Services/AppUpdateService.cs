@@ -68,8 +68,7 @@ namespace EvvoDex.Services
                     // Public WebDAV uses Basic auth with share token as username.
                     if (url.Contains("public.php/"))
                     {
-                        var token = ShareToken;
-                        var creds = Convert.ToBase64String(Encoding.UTF8.GetBytes(token + ":"));
+                        var creds = Convert.ToBase64String(Encoding.UTF8.GetBytes(ShareToken + ":"));
                         req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", creds);
                     }
 
@@ -152,7 +151,6 @@ namespace EvvoDex.Services
                     return false;
                 }
 
-                var currentDir = Path.GetDirectoryName(currentExe) ?? ".";
                 var tempDir = Path.Combine(Path.GetTempPath(), "EvvoDex_Update");
                 Directory.CreateDirectory(tempDir);
                 var newExe = Path.Combine(tempDir, "EvvoDex_new.exe");

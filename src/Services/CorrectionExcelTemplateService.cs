@@ -286,7 +286,7 @@ public sealed class CorrectionExcelTemplateService
 
                     // Every item row of a document gets the same text and colour. Written counts
                     // documents, not rows.
-                    foreach (CorrectionImportItem item in dr.Doc.Items)
+                    foreach (var item in dr.Doc.Items)
                     {
                         var resultCell = ws.Cell(item.ExcelRow, ResultColumnIndex);
                         resultCell.Value = display;
