@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Diagnostics;
 using EvvoDex.Services;
+using EvvoDex.ViewModels;
 
 namespace EvvoDex.Views;
 
@@ -10,11 +11,11 @@ public partial class AboutWindow : Window
     /// Null when opened without the main view model; then the connection is treated as absent and
     /// no download state is mirrored.
     /// </summary>
-    private readonly EvvoDex.ViewModels.MainViewModel? _vm;
+    private readonly MainViewModel? _vm;
     private readonly AppUpdateService _updateService = new();
     private UpdateInfo? _foundUpdate;
 
-    public AboutWindow(EvvoDex.ViewModels.MainViewModel? vm = null)
+    public AboutWindow(MainViewModel? vm = null)
     {
         InitializeComponent();
         _vm = vm;
@@ -37,7 +38,7 @@ public partial class AboutWindow : Window
     {
         // A null property name means all properties changed, so the connection state is re-read
         // then too.
-        if (e.PropertyName is nameof(EvvoDex.ViewModels.MainViewModel.IsConnected)
+        if (e.PropertyName is nameof(MainViewModel.IsConnected)
             or null)
         {
             // Invoke runs the update on the UI thread whichever thread raised the event.

@@ -21,13 +21,13 @@ public partial class FileStatusWindow : Window
             IconText.Text = "✅";
             MessageText.Text = "Чеки коррекции из Excel успешно оформлены";
             // Dark green for success; the empty case uses a muted grey-blue.
-            MessageText.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(27, 94, 32));
+            MessageText.Foreground = new SolidColorBrush(Color.FromRgb(27, 94, 32));
         }
         else
         {
             IconText.Text = "📄";
             MessageText.Text = "Файл пустой";
-            MessageText.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(92, 111, 138));
+            MessageText.Foreground = new SolidColorBrush(Color.FromRgb(92, 111, 138));
         }
     }
 

@@ -66,18 +66,18 @@ public partial class InfoDialog : Window
         // Top-to-bottom gradient; the OK button uses the same two colours so it matches the icon
         // circle.
         IconCircle.Background = new LinearGradientBrush(
-            (System.Windows.Media.Color)ColorConverter.ConvertFromString(start),
-            (System.Windows.Media.Color)ColorConverter.ConvertFromString(end),
-            new System.Windows.Point(0, 0), new System.Windows.Point(0, 1));
+            (Color)ColorConverter.ConvertFromString(start),
+            (Color)ColorConverter.ConvertFromString(end),
+            new Point(0, 0), new Point(0, 1));
 
         // The name must be a PackIconKind member, otherwise Enum.Parse throws.
         KindIcon.Kind = (MaterialDesignThemes.Wpf.PackIconKind)
             Enum.Parse(typeof(MaterialDesignThemes.Wpf.PackIconKind), iconKind);
 
         BtnOk.Background = new LinearGradientBrush(
-            (System.Windows.Media.Color)ColorConverter.ConvertFromString(start),
-            (System.Windows.Media.Color)ColorConverter.ConvertFromString(end),
-            new System.Windows.Point(0, 0), new System.Windows.Point(0, 1));
+            (Color)ColorConverter.ConvertFromString(start),
+            (Color)ColorConverter.ConvertFromString(end),
+            new Point(0, 0), new Point(0, 1));
         BtnOk.BorderBrush = Brushes.Transparent;
         BtnOk.Foreground = Brushes.White;
     }
