@@ -36,7 +36,7 @@ namespace EvvoDex.ViewModels
         private string _busyText = "";
         private bool _busy;
         private bool _disposed;
-        private KktSnapshot _previousSnap;
+        private KktSnapshot? _previousSnap;
 
         // Текущие данные из снимка
         private KktSnapshot _snap = new();
@@ -922,7 +922,7 @@ namespace EvvoDex.ViewModels
                 string mbDetail = "";
                 // Example: 40% with detail "12/30 MB" gives "Скачивание vX: 40% (12/30 MB)...".
                 // With no percentage yet, only the detail is added.
-                Action UpdateStatusText = () =>
+                Action updateStatusText = () =>
                 {
                     string txt = $"Скачивание v{info.NewVersion.ToString(3)}";
                     if (lastPct > 0) txt += $": {lastPct}%";
@@ -940,7 +940,7 @@ namespace EvvoDex.ViewModels
                         {
                             lastPct = pct;
                             DownloadPercent = pct;
-                            UpdateStatusText();
+                            updateStatusText();
                         });
                     },
                     progressDetail: detail =>
@@ -948,7 +948,7 @@ namespace EvvoDex.ViewModels
                         _uiDispatcher.Invoke(() =>
                         {
                             mbDetail = detail;
-                            UpdateStatusText();
+                            updateStatusText();
                         });
                     });
 
